@@ -9,6 +9,7 @@ using System.Data.SqlClient;
 using System.Xml;
 using System.IO;
 using System.Text.RegularExpressions;
+using Excel = Microsoft.Office.Interop.Excel;
 
 namespace BriviBex
 {

@@ -495,9 +495,8 @@ namespace BriviBex
 
                     foreach (DataColumn dc in DataRow.Table.Columns)
                     {
-                        // Header names are filled while the second row is processed. With only one
-                        // row, the header cells stay empty.
-                        if (rowsCount == 2)
+                        // Header names are filled while the first row is processed.
+                        if (rowsCount == 1)
                         {
                             headers[0, iColCount] = dc.ColumnName.ToString();
                             iColCount++;

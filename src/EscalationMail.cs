@@ -437,8 +437,6 @@ namespace BriviBex
                     }
                 }
                 WriteToLog("Page_load Event", "Application Ended");
-
-                Application.Exit();
             }
             catch (Exception exc)
             {
@@ -448,9 +446,11 @@ namespace BriviBex
             }
             finally
             {
-                // Closes the ODBC connection on success and on failure alike.
+                // Closes the ODBC connection and exits on success and on failure alike.
                 if (connSAPLAT.State == System.Data.ConnectionState.Open)
                     connSAPLAT.Close();
+
+                Application.Exit();
             }
         }
 

@@ -170,8 +170,8 @@ namespace BriviBex.Tests
         }
 
         /// <summary>
-        /// Starts the program as the scheduler does and returns what it added to the day's log.
-        /// After a failure the form stays open, so the run is ended once its error is logged.
+        /// Starts the program as the scheduler does, waits for it to exit by itself and returns
+        /// what it added to the day's log.
         /// </summary>
         static string Run(string category, string exe = null)
         {
@@ -180,17 +180,12 @@ namespace BriviBex.Tests
             long start = File.Exists(logFile) ? new FileInfo(logFile).Length : 0;
             ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + exe + "\" " + category) { UseShellExecute = false };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            string log = "";
             using (Process program = Process.Start(info))
             {
-                for (int waited = 0; !program.WaitForExit(200) && waited < 60000; waited += 200)
-                {
-                    log = NewLog(logFile, start);
-                    if (log.Contains("Page_load Error"))
-                        break;
-                }
-                if (!program.HasExited)
+                bool exited = program.WaitForExit(60000);
+                if (!exited)
                     program.Kill();
+                Assert.True(exited, "The program did not exit; its log:\n" + NewLog(logFile, start));
             }
             return NewLog(logFile, start);
         }

@@ -519,7 +519,8 @@ namespace BriviBex
                         }
                         else
                         {
-                            dataArray[j, colsCount] = tmp.ToString().Trim();                     
+                            // The apostrophe keeps Excel from reading text such as 007 as a number.
+                            dataArray[j, colsCount] = "'" + tmp.ToString().Trim();
                         }
                         colsCount++;
                     }
@@ -558,9 +559,10 @@ namespace BriviBex
         }
         public Boolean IsNumber(string strValue)
         {
-            // Accepts any run of digits, commas and dots with optional leading minus signs, so
-            // 1,234 and a bare dot both count as numbers.
-            Match objMatch = Regex.Match(strValue, "^-*[0-9,\\.]+$");
+            // Accepts an optional minus, digits with commas between them and an optional dot with
+            // decimals, so 1,234 counts as a number; a code with leading zeros such as 007, a bare
+            // dot or 1.2.3 stays text.
+            Match objMatch = Regex.Match(strValue, "^-?(0|[1-9][0-9]*(,[0-9]+)*)(\\.[0-9]+)?$");
 
             if (objMatch.Success)
                 return true;

@@ -125,7 +125,8 @@ namespace BriviBex.Tests
             Distributor("D2", "DIST002", "two@example.com", 0);
             Item("D1", "IT1", 12.34567m);
             Item("D1", "IT2", 5m);
-            Item("D2", "IT3", 1.5m);
+            Item("D2", "007", 1.5m);
+            Item("D2", "1.2.3", 2m);
             Execute("insert into DistributorItem (DistributorId, ItemCode, ItemName, Rate, IsMapped) values ('D2', 'IT4', 'Mapped', 1, true)");
 
             Run("UnmappedItem");
@@ -149,8 +150,9 @@ namespace BriviBex.Tests
             {
                 IXLWorksheet sheet = book.Worksheet(1);
                 Assert.Equal(header, sheet.Row(1).Cells(1, 5).Select(c => c.GetString()));
-                Assert.Equal("IT3", sheet.Cell(2, 3).GetString());
-                Assert.Equal(2, sheet.LastRowUsed().RowNumber());
+                Assert.Equal("007", sheet.Cell(2, 3).GetString());
+                Assert.Equal("1.2.3", sheet.Cell(3, 3).GetString());
+                Assert.Equal(3, sheet.LastRowUsed().RowNumber());
             }
         }
 

@@ -304,6 +304,7 @@ namespace BriviBex
 
                                         strMailBody = strMailBody.Replace("@LagDays", dtRule.Rows[i]["RuleLagDays"].ToString());
                                         strMailBody = strMailBody.Replace("@Date", DateTime.Today.ToString("dd/MMM/yyyy"));
+                                        strMailBody = strMailBody.Replace("@ToName", dtRule.Rows[i]["ToName"].ToString());
 
                                         if (strMailBody.Contains("@Details"))
                                         {
@@ -322,7 +323,6 @@ namespace BriviBex
                                             DataTable dtDetails = dsDetails.Tables[0];
                                             string htmlTableDetails = ConvertDataTableToHTML(dtDetails);
 
-                                            strMailBody = strMailBody.Replace("@ToName", dtRule.Rows[i]["ToName"].ToString());
                                             strMailBody = strMailBody.Replace("@Details", htmlTableDetails);
                                         }
                                     }

@@ -371,8 +371,7 @@ namespace BriviBex
 
                     if (dsRules.Tables.Count > 0)
                     {
-                        DataTable dtRule = new DataTable();
-                        dtRule = dsRules.Tables[0];
+                        DataTable dtRule = dsRules.Tables[0];
 
                         DataView distinctView = new DataView(dtRule);
                         // One mail per distinct EMailIds value. All rows for that recipient go
@@ -412,7 +411,7 @@ namespace BriviBex
                                     }
                                 }
 
-                                WriteToPendingXML(strEmailSubjectUnmappedItem, strMailBody, foundRows[0]["EMailIds"].ToString(), foundRows[0]["CCEmailId"].ToString(), Convert.ToString(strRuleLevel), "", strAttachment, strStaticCategory);
+                                WriteToPendingXML(strEmailSubjectUnmappedItem, strMailBody, foundRows[0]["EMailIds"].ToString(), foundRows[0]["CCEmailId"].ToString(), strRuleLevel, "", strAttachment, strStaticCategory);
 
                             }
                             else
@@ -464,28 +463,23 @@ namespace BriviBex
 
             oXL = new Excel.Application();
             oXL.SheetsInNewWorkbook = 1;
-            oWB = (Excel._Workbook)(oXL.Workbooks.Add(misValue));
+            oWB = oXL.Workbooks.Add(misValue);
             oSheet = (Excel._Worksheet)oWB.Worksheets[1];
 
-            string GenFile = fileName;
             try
             {
                 int iColCount = 0;
-                int i;
                 int colsCount = 0;
                 int rowsCount = 0;
                 string tmp = "";
                 int columnsCount = 0;
 
-                String[] strRptHeader = new String[]{CName,ReportTitle,"Generated on " + DateTime.Now.ToString(),Control,WC,Criteria};
-               
                 columnsCount = dtRows[0].Table.Columns.Count;
-                string[,] headerText = new string[strRptHeader.Length + 1, 1];
                 // Holds one row more than there are data rows, and the extra row stays null. The
                 // range written from row 2 to Length+2 has the same height, Length+1.
                 object[,] dataArray = new object[dtRows.Length + 1, columnsCount];
                 string[,] headers = new string[1, columnsCount];
-                int j = 0, h = 0;
+                int j = 0;
                 foreach (DataRow DataRow in dtRows)
                 {
 
@@ -498,7 +492,7 @@ namespace BriviBex
                         // Header names are filled while the first row is processed.
                         if (rowsCount == 1)
                         {
-                            headers[0, iColCount] = dc.ColumnName.ToString();
+                            headers[0, iColCount] = dc.ColumnName;
                             iColCount++;
                         }
                         tmp = DataRow[dc].ToString();
@@ -520,7 +514,7 @@ namespace BriviBex
                         else
                         {
                             // The apostrophe keeps Excel from reading text such as 007 as a number.
-                            dataArray[j, colsCount] = "'" + tmp.ToString().Trim();
+                            dataArray[j, colsCount] = "'" + tmp.Trim();
                         }
                         colsCount++;
                     }
@@ -548,8 +542,8 @@ namespace BriviBex
             finally
             {
                 // Runs even if filling the sheet failed, so a workbook is still saved under
-                // GenFile. The caller attaches that path either way.
-                oWB.Close(true, GenFile, System.Type.Missing);
+                // fileName. The caller attaches that path either way.
+                oWB.Close(true, fileName, System.Type.Missing);
                 oXL.Workbooks.Close();
                 oXL.Quit();
                 releaseObject(oXL);
@@ -575,12 +569,9 @@ namespace BriviBex
             try
             {
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(exbook);
-                // This only clears the local parameter. The caller's reference is not affected.
-                exbook = null;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-
             }
             finally
             {
@@ -795,9 +786,8 @@ namespace BriviBex
                 stream.WriteLine(FunctionName + " ### " + message);
                 stream.Close();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                String strEx = ex.Message;
             }
         }
     }

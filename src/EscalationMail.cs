@@ -235,7 +235,7 @@ namespace BriviBex
                     }
 
                     string strEmailId = "";
-                    string strEmailIdUsedinRuleLevel = "";
+                    string strDistributorIdsInRuleLevel = "";
                     if (dtRule.Rows.Count > 0)
                     {
                         for (int i = 0; i < dtRule.Rows.Count; i++)
@@ -295,7 +295,7 @@ namespace BriviBex
                                     // Ids build up as ''id'', so that a list of two reads
                                     // ''A'',''B'',. The doubled quotes are for the log line, and
                                     // the Substring and Replace below turn them into a plain list.
-                                    strEmailIdUsedinRuleLevel = strEmailIdUsedinRuleLevel + "''" + dtRule.Rows[i]["DistributorId"].ToString() + "'',";
+                                    strDistributorIdsInRuleLevel = strDistributorIdsInRuleLevel + "''" + dtRule.Rows[i]["DistributorId"].ToString() + "'',";
 
                                     using (StreamReader sReaderBody = System.IO.File.OpenText(MailBodyFormatPath + "\\" + strMailBodyFile))
                                     {
@@ -312,7 +312,7 @@ namespace BriviBex
                                             // Drops the trailing comma and halves the quotes, so
                                             // ''A'',''B'', becomes 'A','B'. That text is passed as
                                             // one parameter value to the details procedure.
-                                            String strDetailIds = strEmailIdUsedinRuleLevel.Substring(0, strEmailIdUsedinRuleLevel.Length - 1).Replace("''", "'");
+                                            String strDetailIds = strDistributorIdsInRuleLevel.Substring(0, strDistributorIdsInRuleLevel.Length - 1).Replace("''", "'");
                                             WriteToLog("getDetails ", strQDetails + " " + strDetailIds);
 
                                             DataSet dsDetails = new DataSet();
@@ -333,16 +333,16 @@ namespace BriviBex
                                     strMailBody = strMailBody.Replace("<", "{{").Replace(">", "}}").Replace("\"", "'");
 
                                     if (!string.IsNullOrEmpty(dtRule.Rows[i]["EMailIds"].ToString()))
-                                        WriteToPendingXML(strEmailSubjectDNF, strMailBody, dtRule.Rows[i]["EMailIds"].ToString(), dtRule.Rows[i]["CCEmailId"].ToString(), Convert.ToString(dtRule.Rows[i]["RuleLevel"]), " For Distributors:" + strEmailIdUsedinRuleLevel, "", strStaticCategory);
+                                        WriteToPendingXML(strEmailSubjectDNF, strMailBody, dtRule.Rows[i]["EMailIds"].ToString(), dtRule.Rows[i]["CCEmailId"].ToString(), Convert.ToString(dtRule.Rows[i]["RuleLevel"]), " For Distributors:" + strDistributorIdsInRuleLevel, "", strStaticCategory);
                                     else
-                                        WriteToLog("EMailId Missing ", "For RuleLevel=" + Convert.ToString(dtRule.Rows[i]["RuleLevel"]) + " for " + strEmailIdUsedinRuleLevel);
+                                        WriteToLog("EMailId Missing ", "For RuleLevel=" + Convert.ToString(dtRule.Rows[i]["RuleLevel"]) + " for " + strDistributorIdsInRuleLevel);
 
                                     // Reset only after a mail is queued or logged as missing, so
                                     // the next group starts with an empty id list.
-                                    strEmailIdUsedinRuleLevel = "";
+                                    strDistributorIdsInRuleLevel = "";
                                 }
                                 else
-                                    strEmailIdUsedinRuleLevel = strEmailIdUsedinRuleLevel + "''" + dtRule.Rows[i]["DistributorId"].ToString() + "'',";
+                                    strDistributorIdsInRuleLevel = strDistributorIdsInRuleLevel + "''" + dtRule.Rows[i]["DistributorId"].ToString() + "'',";
                             }
                             else
                                 {
@@ -648,9 +648,9 @@ namespace BriviBex
 
 
                 // Failures are logged inside insertXmlNode and only reported here as false.
-                Boolean strInsertNodeStatus = insertXmlNode(createElement);
+                Boolean insertNodeStatus = insertXmlNode(createElement);
 
-                if (strInsertNodeStatus)
+                if (insertNodeStatus)
                 {
                     WriteToLog("WriteToPendingXML ", "Entry Added Successfully for EmailId " + strEmailId + " for Rule " + strRuleLevel + strDistIdsForDetails);
                 }
